@@ -1,0 +1,17 @@
+using System;
+
+namespace PhoneControl
+{
+    /// <summary>
+    /// Serialized as underlying numbers, so append new members rather than reordering them.
+    /// </summary>
+    [Serializable]
+    enum PhoneCommand
+    {
+        None,
+        CallMe,
+        CallingYou,
+        Decline,
+        OurSessionIs
+    }
+}
