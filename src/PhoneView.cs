@@ -27,7 +27,7 @@ namespace PhoneControl
         private ISession m_CallSession;
         private string m_CallSessionId;
         private string m_AppPath = string.Empty;
-        private string m_PlaybackDevice = string.Empty;
+        private string m_PlaybackDevice = null;
         private Icon m_RingingIcon;
         private Icon m_InACallIcon;
 
