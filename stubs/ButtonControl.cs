@@ -28,7 +28,6 @@ namespace ButtonControl
     {
         private Image[] m_Images;
         private bool m_PreSized;
-        private bool m_MouseOver;
         private bool m_MouseDown;
         private readonly ToolTip m_ToolTip = new ToolTip();
 
@@ -74,7 +73,7 @@ namespace ButtonControl
                 base.OnPaint(e);
                 return;
             }
-            int index = !Enabled ? 2 : m_MouseDown ? 3 : m_MouseOver ? 1 : 0;
+            int index = !Enabled ? 2 : m_MouseDown ? 3 : ClientRectangle.Contains(PointToClient(MousePosition)) ? 1 : 0;
             e.Graphics.DrawImage(m_Images[index], ClientRectangle);
             if (!ColorizeWith.IsEmpty)
             {
@@ -84,14 +83,12 @@ namespace ButtonControl
 
         protected override void OnMouseEnter(EventArgs e)
         {
-            m_MouseOver = true;
             Invalidate();
             base.OnMouseEnter(e);
         }
 
         protected override void OnMouseLeave(EventArgs e)
         {
-            m_MouseOver = false;
             Invalidate();
             base.OnMouseLeave(e);
         }
