@@ -220,7 +220,7 @@ namespace STM
             }
         }
 
-        internal void Each(Action<Connection> raise)
+        private void Each(Action<Connection> raise)
         {
             foreach (Connection connection in m_Server.Connections.ToArray()) raise(connection);
         }

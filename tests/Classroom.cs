@@ -29,6 +29,7 @@ class Classroom : IDisposable
     public Classroom(params string[] names)
     {
         Console.SetOut(TextWriter.Synchronized(m_Played));
+        // Every user is also in a classroom whose name holds "@", listed first, which the views must pass over.
         ClassRoom everyone = Server.AddClassRoom("Everyone@school");
         Room = Server.AddClassRoom("Room 1");
         foreach (string name in names)
