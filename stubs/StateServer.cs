@@ -205,7 +205,7 @@ namespace STM
             Each(c => c.eventClassRoomUserChanged?.Invoke(classroom, User, StateOperation.PROPERTY_ADDED));
         }
 
-        /// <summary>This user leaves its classroom, and with it the classroom's sessions.</summary>
+        /// <summary>This user leaves every classroom it is in, and with each its sessions.</summary>
         public void Leave()
         {
             foreach (ClassRoom classroom in m_Server.ClassRooms.Where(c => c.Users.Contains(User)).ToArray())
