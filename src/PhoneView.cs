@@ -322,6 +322,11 @@ namespace PhoneControl
         }
         private void OnSessionUserChanged(IClassRoom cls, ISession session, IUser user, StateOperation operation)
         {
+            if (m_UserList.InvokeRequired)
+            {
+                m_UserList.BeginInvoke(new STMSessionUserChanged(OnSessionUserChanged), cls, session, user, operation);
+                return;
+            }
             if (session.Equals(m_Group))
             {
                 if (operation == StateOperation.PROPERTY_ADDED) AddUser(user);

@@ -52,10 +52,25 @@ public class PhoneViewTests
 
             Connection dan = c.Server.Connect(c.Room, "Dan");
             Connection rita = c.Server.Connect(c.Room, "Rita", UserType.Remote);
-            dan.AddUserToSession(c.Room, c.Group, dan.User);
-            rita.AddUserToSession(c.Room, c.Group, rita.User);
-            c.Users[Ben].Leave();
-            Assert.Equal(new IUser[] { c.Users[Carla].User, dan.User }, list.Items.Cast<IUser>());
+            // The state manager raises its events on its own thread; cross-thread calls are checked, as under a debugger.
+            Control.CheckForIllegalCrossThreadCalls = true;
+            System.Exception error = null;
+            Thread stm = new Thread(() =>
+            {
+                try
+                {
+                    dan.AddUserToSession(c.Room, c.Group, dan.User);
+                    rita.AddUserToSession(c.Room, c.Group, rita.User);
+                    c.Users[Ben].Leave();
+                }
+                catch (System.Exception e) { error = e; }
+            });
+            stm.Start();
+            stm.Join();
+            Control.CheckForIllegalCrossThreadCalls = false;
+            Assert.Null(error);
+            IUser[] listed = { c.Users[Carla].User, dan.User };
+            Classroom.WaitFor(() => list.Items.Cast<IUser>().SequenceEqual(listed));
         }
     }
 
