@@ -138,6 +138,7 @@ namespace PhoneControl
                 }
 
                 if (m_StateManager == istm) return;
+                if (m_StateManager != null) SetSTMInterface(null);
 
                 istm.CommonOperationsInterface.Events.eventUserObjectReceived += new STMUserObjectReceived(OnUserObjectReceived);
                 istm.Events.eventClassRoomUserChanged += new STMClassRoomUserChanged(OnClassRoomUserChanged);
