@@ -473,8 +473,9 @@ namespace PhoneControl
                         bkg = Color.FromArgb(Math.Max(0, bkg.R - 45), Math.Max(0, bkg.G - 45), Math.Max(0, bkg.B - 45));
                 }
 
-                e.Graphics.FillRectangle(new SolidBrush(bkg), e.Bounds);
-                e.Graphics.DrawString(name, new Font("Tahoma", 9, style), new SolidBrush(Color.Black), (RectangleF)e.Bounds, format);
+                using (SolidBrush brush = new SolidBrush(bkg)) e.Graphics.FillRectangle(brush, e.Bounds);
+                using (Font font = new Font("Tahoma", 9, style)) e.Graphics.DrawString(name, font, Brushes.Black, (RectangleF)e.Bounds, format);
+                format.Dispose();
 
                 if (icon != null) e.Graphics.DrawIcon(icon, e.Bounds.X, e.Bounds.Y);
 
