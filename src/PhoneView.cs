@@ -144,6 +144,7 @@ namespace PhoneControl
                 istm.Events.eventClassRoomUserChanged += new STMClassRoomUserChanged(OnClassRoomUserChanged);
                 istm.Events.eventClassRoomSessionChanged += new STMClassRoomSessionChanged(OnClassRoomSessionChanged);
                 istm.Events.HookProperty("call_state", new STMUserPropertyChanged(OnUserPropertyChanged));
+                if (m_Group != null) istm.Events.eventSessionUserChanged += new STMSessionUserChanged(OnSessionUserChanged);
             }
             else if (m_StateManager != null)
             {
@@ -151,6 +152,7 @@ namespace PhoneControl
                 m_StateManager.Events.eventClassRoomUserChanged -= new STMClassRoomUserChanged(OnClassRoomUserChanged);
                 m_StateManager.Events.eventClassRoomSessionChanged -= new STMClassRoomSessionChanged(OnClassRoomSessionChanged);
                 m_StateManager.Events.UnhookProperty("call_state", new STMUserPropertyChanged(OnUserPropertyChanged));
+                if (m_Group != null) m_StateManager.Events.eventSessionUserChanged -= new STMSessionUserChanged(OnSessionUserChanged);
             }
 
             m_StateManager = istm;

@@ -31,7 +31,7 @@ public class PhoneViewTests
     }
 
     [Fact]
-    public void ConnectionLetGoNoLongerRings()
+    public void ConnectionLetGoNoLongerRingsOrLists()
     {
         using (Classroom c = new Classroom("Anna", "Ben"))
         {
@@ -39,6 +39,10 @@ public class PhoneViewTests
             c.Call(Anna, Ben);
             Assert.Equal(PhoneState.Calling, c.Views[Anna].State);
             Assert.Equal(PhoneState.None, c.Views[Ben].State);
+
+            Connection dan = c.Server.Connect(c.Room, "Dan");
+            dan.AddUserToSession(c.Room, c.Group, dan.User);
+            Assert.Equal(new IUser[] { c.Users[Anna].User }, Classroom.List(c.Views[Ben]).Items.Cast<IUser>());
         }
     }
 
