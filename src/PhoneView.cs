@@ -82,15 +82,15 @@ namespace PhoneControl
                 new Bitmap( LoadResource( "decline_btn_disabled.png" ) ),
                 new Bitmap( LoadResource( "decline_btn_clicked.png" ) )
             );
-            m_Icon2.Image = new Bitmap( LoadResource( "mute_gray.png" ) );
-            m_Icon4.Image = new Bitmap( LoadResource( "mute_yellow.png" ) );
-            m_Icon1.Image = new Bitmap( LoadResource( "call_green.png" ) );
-            m_Icon3.Image = new Bitmap( LoadResource( "call_red.png" ) );
+            m_MuteGrayIcon.Image = new Bitmap( LoadResource( "mute_gray.png" ) );
+            m_MuteYellowIcon.Image = new Bitmap( LoadResource( "mute_yellow.png" ) );
+            m_CallGreenIcon.Image = new Bitmap( LoadResource( "call_green.png" ) );
+            m_CallRedIcon.Image = new Bitmap( LoadResource( "call_red.png" ) );
 
             int iconx;
             int icony;
-            int iconw = m_Icon1.Width + m_Icon3.Width;
-            int iconh = m_Icon1.Height;
+            int iconw = m_CallGreenIcon.Width + m_CallRedIcon.Width;
+            int iconh = m_CallGreenIcon.Height;
             int iconarea_wght = m_DeclineBtn.Right - m_CallBtn.Left;
             int iconarea_hght = m_CallBtn.Top - m_UserList.Top;
 
@@ -98,16 +98,16 @@ namespace PhoneControl
             icony = m_UserList.Top + ( iconarea_hght - iconh) / 2;
 
             Point icongreenpoint = new Point( iconx, icony );
-            Point iconredpoint = new Point( iconx + m_Icon1.Width, icony );
+            Point iconredpoint = new Point( iconx + m_CallGreenIcon.Width, icony );
 
-            m_Icon1.Location = icongreenpoint;
-            m_Icon2.Location = icongreenpoint;
-            m_Icon3.Location = iconredpoint;
-            m_Icon4.Location = iconredpoint;
-            m_Icon1.Visible = false;
-            m_Icon2.Visible = false;
-            m_Icon3.Visible = false;
-            m_Icon4.Visible = false;
+            m_CallGreenIcon.Location = icongreenpoint;
+            m_MuteGrayIcon.Location = icongreenpoint;
+            m_CallRedIcon.Location = iconredpoint;
+            m_MuteYellowIcon.Location = iconredpoint;
+            m_CallGreenIcon.Visible = false;
+            m_MuteGrayIcon.Visible = false;
+            m_CallRedIcon.Visible = false;
+            m_MuteYellowIcon.Visible = false;
         }
 
         public event CallStateChangedHandler OnCallStateChanged;
@@ -781,25 +781,25 @@ namespace PhoneControl
             }
 
             bool show = false;
-            bool muteyellow = false;
             bool mutegray = false;
+            bool muteyellow = false;
             bool green = false;
             bool red = false;
             show = false;
             switch (State)
             {
                 case PhoneState.InACall:
-                    muteyellow = true;
                     mutegray = true;
+                    muteyellow = true;
                     show = true;
                     break;
                 case PhoneState.Ringing:
                     green = true;
-                    mutegray = true;
+                    muteyellow = true;
                     show = true;
                     break;
                 case PhoneState.Calling:
-                    muteyellow = true;
+                    mutegray = true;
                     red = true;
                     show = true;
                     break;
@@ -809,10 +809,10 @@ namespace PhoneControl
             }
             if (show)
             {
-                m_Icon2.Visible = muteyellow;
-                m_Icon4.Visible = mutegray;
-                m_Icon1.Visible = green;
-                m_Icon3.Visible = red;
+                m_MuteGrayIcon.Visible = mutegray;
+                m_MuteYellowIcon.Visible = muteyellow;
+                m_CallGreenIcon.Visible = green;
+                m_CallRedIcon.Visible = red;
             }
         }
         private void OnPlaybackStopped()
@@ -899,14 +899,14 @@ namespace PhoneControl
             m_UserList = new System.Windows.Forms.ListBox();
             m_CallBtn = new ButtonControl.Button();
             m_DeclineBtn = new ButtonControl.Button();
-            m_Icon1 = new System.Windows.Forms.PictureBox();
-            m_Icon3 = new System.Windows.Forms.PictureBox();
-            m_Icon2 = new System.Windows.Forms.PictureBox();
-            m_Icon4 = new System.Windows.Forms.PictureBox();
-            ((System.ComponentModel.ISupportInitialize)(m_Icon1)).BeginInit();
-            ((System.ComponentModel.ISupportInitialize)(m_Icon3)).BeginInit();
-            ((System.ComponentModel.ISupportInitialize)(m_Icon2)).BeginInit();
-            ((System.ComponentModel.ISupportInitialize)(m_Icon4)).BeginInit();
+            m_CallGreenIcon = new System.Windows.Forms.PictureBox();
+            m_CallRedIcon = new System.Windows.Forms.PictureBox();
+            m_MuteGrayIcon = new System.Windows.Forms.PictureBox();
+            m_MuteYellowIcon = new System.Windows.Forms.PictureBox();
+            ((System.ComponentModel.ISupportInitialize)(m_CallGreenIcon)).BeginInit();
+            ((System.ComponentModel.ISupportInitialize)(m_CallRedIcon)).BeginInit();
+            ((System.ComponentModel.ISupportInitialize)(m_MuteGrayIcon)).BeginInit();
+            ((System.ComponentModel.ISupportInitialize)(m_MuteYellowIcon)).BeginInit();
             this.SuspendLayout();
             // 
             // userListControl
@@ -953,61 +953,61 @@ namespace PhoneControl
             // 
             // m_Icon1
             // 
-            m_Icon1.BackColor = System.Drawing.SystemColors.ButtonShadow;
-            m_Icon1.Location = new System.Drawing.Point(155, 3);
-            m_Icon1.Name = "m_Icon1";
-            m_Icon1.Size = new System.Drawing.Size(48, 39);
-            m_Icon1.SizeMode = System.Windows.Forms.PictureBoxSizeMode.AutoSize;
-            m_Icon1.TabIndex = 3;
-            m_Icon1.TabStop = false;
+            m_CallGreenIcon.BackColor = System.Drawing.SystemColors.ButtonShadow;
+            m_CallGreenIcon.Location = new System.Drawing.Point(155, 3);
+            m_CallGreenIcon.Name = "m_Icon1";
+            m_CallGreenIcon.Size = new System.Drawing.Size(48, 39);
+            m_CallGreenIcon.SizeMode = System.Windows.Forms.PictureBoxSizeMode.AutoSize;
+            m_CallGreenIcon.TabIndex = 3;
+            m_CallGreenIcon.TabStop = false;
             // 
             // m_Icon3
             // 
-            m_Icon3.BackColor = System.Drawing.SystemColors.ButtonShadow;
-            m_Icon3.Location = new System.Drawing.Point(209, 3);
-            m_Icon3.Name = "m_Icon3";
-            m_Icon3.Size = new System.Drawing.Size(48, 39);
-            m_Icon3.SizeMode = System.Windows.Forms.PictureBoxSizeMode.AutoSize;
-            m_Icon3.TabIndex = 4;
-            m_Icon3.TabStop = false;
+            m_CallRedIcon.BackColor = System.Drawing.SystemColors.ButtonShadow;
+            m_CallRedIcon.Location = new System.Drawing.Point(209, 3);
+            m_CallRedIcon.Name = "m_Icon3";
+            m_CallRedIcon.Size = new System.Drawing.Size(48, 39);
+            m_CallRedIcon.SizeMode = System.Windows.Forms.PictureBoxSizeMode.AutoSize;
+            m_CallRedIcon.TabIndex = 4;
+            m_CallRedIcon.TabStop = false;
             // 
             // m_Icon2
             // 
-            m_Icon2.BackColor = System.Drawing.SystemColors.ButtonShadow;
-            m_Icon2.Location = new System.Drawing.Point(155, 48);
-            m_Icon2.Name = "m_Icon2";
-            m_Icon2.Size = new System.Drawing.Size(48, 39);
-            m_Icon2.SizeMode = System.Windows.Forms.PictureBoxSizeMode.AutoSize;
-            m_Icon2.TabIndex = 5;
-            m_Icon2.TabStop = false;
+            m_MuteGrayIcon.BackColor = System.Drawing.SystemColors.ButtonShadow;
+            m_MuteGrayIcon.Location = new System.Drawing.Point(155, 48);
+            m_MuteGrayIcon.Name = "m_Icon2";
+            m_MuteGrayIcon.Size = new System.Drawing.Size(48, 39);
+            m_MuteGrayIcon.SizeMode = System.Windows.Forms.PictureBoxSizeMode.AutoSize;
+            m_MuteGrayIcon.TabIndex = 5;
+            m_MuteGrayIcon.TabStop = false;
             // 
             // m_Icon4
             // 
-            m_Icon4.BackColor = System.Drawing.SystemColors.ButtonShadow;
-            m_Icon4.Location = new System.Drawing.Point(209, 48);
-            m_Icon4.Name = "m_Icon4";
-            m_Icon4.Size = new System.Drawing.Size(48, 39);
-            m_Icon4.SizeMode = System.Windows.Forms.PictureBoxSizeMode.AutoSize;
-            m_Icon4.TabIndex = 6;
-            m_Icon4.TabStop = false;
+            m_MuteYellowIcon.BackColor = System.Drawing.SystemColors.ButtonShadow;
+            m_MuteYellowIcon.Location = new System.Drawing.Point(209, 48);
+            m_MuteYellowIcon.Name = "m_Icon4";
+            m_MuteYellowIcon.Size = new System.Drawing.Size(48, 39);
+            m_MuteYellowIcon.SizeMode = System.Windows.Forms.PictureBoxSizeMode.AutoSize;
+            m_MuteYellowIcon.TabIndex = 6;
+            m_MuteYellowIcon.TabStop = false;
             // 
             // PhoneControl
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(96F, 96F);
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Dpi;
-            this.Controls.Add(m_Icon4);
-            this.Controls.Add(m_Icon2);
-            this.Controls.Add(m_Icon3);
-            this.Controls.Add(m_Icon1);
+            this.Controls.Add(m_MuteYellowIcon);
+            this.Controls.Add(m_MuteGrayIcon);
+            this.Controls.Add(m_CallRedIcon);
+            this.Controls.Add(m_CallGreenIcon);
             this.Controls.Add(m_DeclineBtn);
             this.Controls.Add(m_CallBtn);
             this.Controls.Add(m_UserList);
             this.Name = "PhoneControl";
             this.Size = new System.Drawing.Size(359, 220);
-            ((System.ComponentModel.ISupportInitialize)(m_Icon1)).EndInit();
-            ((System.ComponentModel.ISupportInitialize)(m_Icon3)).EndInit();
-            ((System.ComponentModel.ISupportInitialize)(m_Icon2)).EndInit();
-            ((System.ComponentModel.ISupportInitialize)(m_Icon4)).EndInit();
+            ((System.ComponentModel.ISupportInitialize)(m_CallGreenIcon)).EndInit();
+            ((System.ComponentModel.ISupportInitialize)(m_CallRedIcon)).EndInit();
+            ((System.ComponentModel.ISupportInitialize)(m_MuteGrayIcon)).EndInit();
+            ((System.ComponentModel.ISupportInitialize)(m_MuteYellowIcon)).EndInit();
             this.ResumeLayout(false);
             this.PerformLayout();
 
@@ -1018,9 +1018,9 @@ namespace PhoneControl
         private ListBox m_UserList;
         private ButtonControl.Button m_CallBtn;
         private ButtonControl.Button m_DeclineBtn;
-        private PictureBox m_Icon1;
-        private PictureBox m_Icon3;
-        private PictureBox m_Icon2;
-        private PictureBox m_Icon4;
+        private PictureBox m_CallGreenIcon;
+        private PictureBox m_CallRedIcon;
+        private PictureBox m_MuteGrayIcon;
+        private PictureBox m_MuteYellowIcon;
     }
 }
