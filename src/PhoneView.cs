@@ -91,11 +91,11 @@ namespace PhoneControl
             int icony;
             int iconw = m_CallGreenIcon.Width + m_CallRedIcon.Width;
             int iconh = m_CallGreenIcon.Height;
-            int iconarea_wght = m_DeclineBtn.Right - m_CallBtn.Left;
-            int iconarea_hght = m_CallBtn.Top - m_UserList.Top;
+            int iconareawidth = m_DeclineBtn.Right - m_CallBtn.Left;
+            int iconareaheight = m_CallBtn.Top - m_UserList.Top;
 
-            iconx = m_CallBtn.Left + ( iconarea_wght - iconw ) / 2;
-            icony = m_UserList.Top + ( iconarea_hght - iconh) / 2;
+            iconx = m_CallBtn.Left + ( iconareawidth - iconw ) / 2;
+            icony = m_UserList.Top + ( iconareaheight - iconh) / 2;
 
             Point icongreenpoint = new Point( iconx, icony );
             Point iconredpoint = new Point( iconx + m_CallGreenIcon.Width, icony );
@@ -279,7 +279,7 @@ namespace PhoneControl
                     break;
             }
         }
-        public void SetControlImage(ControlType control, Image i1, Image i2, Image i3, Image i4)
+        public void SetControlImage(ControlType control, Image normal, Image highlight, Image disabled, Image clicked)
         {
             ButtonControl.Button button;
             switch (control)
@@ -295,12 +295,10 @@ namespace PhoneControl
                     break;
             }
 
-            Image[] istmp = new Image[] { i1, i2, i3, i4 };
-
             if (button != null)
             {
-                button.SetImages(istmp);
-                button.Size = new Size(i1.Width, i1.Height);
+                button.SetImages(new Image[] { normal, highlight, disabled, clicked });
+                button.Size = new Size(normal.Width, normal.Height);
                 button.SetProperty(ButtonProperty.PreSized, true);
             }
         }
@@ -421,7 +419,7 @@ namespace PhoneControl
                 e.DrawBackground();
 
                 Color bkg;
-                bool me;
+                bool ispeer;
                 Icon icon;
                 IUser user;
                 StringFormat format = new StringFormat();
@@ -432,13 +430,13 @@ namespace PhoneControl
                 string name = GetUserName(user);
                 PhoneState state = GetCallState(user);
 
-                me = false;
+                ispeer = false;
                 bkg = Color.White;
                 style = FontStyle.Regular;
 
                 if (user.Equals(m_Peer))
                 {
-                    me = true;
+                    ispeer = true;
                     style = FontStyle.Bold;
                 }
 
@@ -448,18 +446,18 @@ namespace PhoneControl
                 {
                     case PhoneState.Calling:
                     case PhoneState.Ringing:
-                        if (me)
+                        if (ispeer)
                             bkg = Color.FromArgb(255, 255, 0);
                         icon = m_RingingIcon;
                         break;
                     case PhoneState.InACall:
-                        if (me)
+                        if (ispeer)
                             bkg = Color.FromArgb(255, 255, 0);
                         icon = m_InACallIcon;
                         break;
                     case PhoneState.SetupCall:
                     case PhoneState.WaitSetupCall:
-                        if (me)
+                        if (ispeer)
                             bkg = Color.FromArgb(0, 255, 0);
                         icon = m_RingingIcon;
                         break;
@@ -469,7 +467,7 @@ namespace PhoneControl
 
                 if (m_UserList.SelectedIndex == e.Index)
                 {
-                    if (!me)
+                    if (!ispeer)
                         bkg = Color.FromArgb(92, 153, 213);
                     else
                         bkg = Color.FromArgb(Math.Max(0, bkg.R - 45), Math.Max(0, bkg.G - 45), Math.Max(0, bkg.B - 45));
