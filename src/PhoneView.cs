@@ -131,7 +131,7 @@ namespace PhoneControl
                     {
                         if (classroom.UserListInterface.Contains(currentuser))
                         {
-                            m_ClassRoom = istm.ClassRoomListInterface.GetClassRoomInterface(i);
+                            m_ClassRoom = classroom;
                             break;
                         }
                     }
@@ -174,7 +174,7 @@ namespace PhoneControl
 
             if (!session.SessionId.Equals(m_CallSessionId)) return;
 
-            if (operation == STM.Enums.StateOperation.PROPERTY_ADDED)
+            if (operation == StateOperation.PROPERTY_ADDED)
             {
                 if ((State == PhoneState.SetupCall) || (State == PhoneState.WaitSetupCall))
                 {
@@ -189,7 +189,7 @@ namespace PhoneControl
                         PropertyBag eps = new PropertyBag();
                         eps.SetProperty(CMCCommon.CMCCommonDefs.CMC_AUDIO_STREAM_CAPTURE_DEVICE, 1);
                         eps.SetProperty(CMCCommon.CMCCommonDefs.CMC_AUDIO_STREAM_LOOPBACK, 0);
-                        m_StateManager.AudioOperationsInterface.StartAudio(m_ClassRoom, m_CallSession, (IPropertyBag)eps);
+                        m_StateManager.AudioOperationsInterface.StartAudio(m_ClassRoom, m_CallSession, eps);
                     }
                     SetState(PhoneState.InACall);
                     return;
@@ -199,7 +199,7 @@ namespace PhoneControl
             }
             else
             {
-                if ((operation != STM.Enums.StateOperation.PROPERTY_CHANGED) && (m_CallSession != null))
+                if ((operation != StateOperation.PROPERTY_CHANGED) && (m_CallSession != null))
                 {
                     PublishCallSessionId(null);
                     m_CallSession = null;
@@ -219,20 +219,20 @@ namespace PhoneControl
 
             if (user.Equals(currentuser))
             {
-                if (operation == STM.Enums.StateOperation.PROPERTY_ADDED)
+                if (operation == StateOperation.PROPERTY_ADDED)
                 {
                     m_ClassRoom = classroom;
                     SetState(PhoneState.None);
                     m_Peer = null;
                 }
-                if (operation == STM.Enums.StateOperation.PROPERTY_REMOVED)
+                if (operation == StateOperation.PROPERTY_REMOVED)
                 {
                     m_ClassRoom = null;
                     SetState(PhoneState.None);
                     m_Peer = null;
                 }
             }
-            if ((m_Peer != null) && (user.Equals(m_Peer)) && (operation == STM.Enums.StateOperation.PROPERTY_REMOVED))
+            if ((m_Peer != null) && (user.Equals(m_Peer)) && (operation == StateOperation.PROPERTY_REMOVED))
             {
                 SetState(PhoneState.None);
                 m_Peer = null;
@@ -474,7 +474,7 @@ namespace PhoneControl
                 }
 
                 using (SolidBrush brush = new SolidBrush(bkg)) e.Graphics.FillRectangle(brush, e.Bounds);
-                using (Font font = new Font("Tahoma", 9, style)) e.Graphics.DrawString(name, font, Brushes.Black, (RectangleF)e.Bounds, format);
+                using (Font font = new Font("Tahoma", 9, style)) e.Graphics.DrawString(name, font, Brushes.Black, e.Bounds, format);
                 format.Dispose();
 
                 if (icon != null) e.Graphics.DrawIcon(icon, e.Bounds.X, e.Bounds.Y);
@@ -493,8 +493,7 @@ namespace PhoneControl
         }
         private void OnCallButton(Object sender, MyEventArgs e)
         {
-            EventTypeButton type = e.Event;
-            if (type == EventTypeButton.Click)
+            if (e.Event == EventTypeButton.Click)
             {
 
                 if (State == PhoneState.None)
@@ -514,8 +513,7 @@ namespace PhoneControl
         }
         private void OnDeclineButton(Object sender, MyEventArgs e)
         {
-            EventTypeButton type = e.Event;
-            if (type == EventTypeButton.Click)
+            if (e.Event == EventTypeButton.Click)
             {
                 Decline(m_Peer);
             }
@@ -783,7 +781,6 @@ namespace PhoneControl
             bool muteyellow = false;
             bool green = false;
             bool red = false;
-            show = false;
             switch (State)
             {
                 case PhoneState.InACall:
