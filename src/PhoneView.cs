@@ -447,18 +447,18 @@ namespace PhoneControl
                     case PhoneState.Calling:
                     case PhoneState.Ringing:
                         if (ispeer)
-                            bkg = Color.FromArgb(255, 255, 0);
+                            bkg = Color.Yellow;
                         icon = m_RingingIcon;
                         break;
                     case PhoneState.InACall:
                         if (ispeer)
-                            bkg = Color.FromArgb(255, 255, 0);
+                            bkg = Color.Yellow;
                         icon = m_InACallIcon;
                         break;
                     case PhoneState.SetupCall:
                     case PhoneState.WaitSetupCall:
                         if (ispeer)
-                            bkg = Color.FromArgb(0, 255, 0);
+                            bkg = Color.Lime;
                         icon = m_RingingIcon;
                         break;
                     default:
